@@ -5,7 +5,7 @@ using ErrorInformationHandler;
 namespace LorvolinApp
 {
     /// <summary>
-    /// Holds the last error string per TV. Every TV starts with ErrorCodes.None, so the lookups
+    /// Holds the last error string per TV. Every TV starts with ErrorCodes.Non, so the lookups
     /// below never miss for a TV returned by TvNumber.All().
     /// </summary>
     public class ErrorInformationProvider
@@ -22,7 +22,7 @@ namespace LorvolinApp
         {
             foreach (var tv in TvNumber.All())
             {
-                _tvIndexToCurrentErrorMap.Add(tv, ErrorCodes.None.ToString());
+                _tvIndexToCurrentErrorMap.Add(tv, ErrorCodes.Non.ToString());
             }
         }
 
@@ -30,7 +30,7 @@ namespace LorvolinApp
         {
             // The match is a substring test, so it also matches the "code:name" form written by
             // SetError.
-            return _tvIndexToCurrentErrorMap[tv].Contains(ErrorCodes.CommunicationProblem.ToString());
+            return _tvIndexToCurrentErrorMap[tv].Contains(ErrorCodes.TvComm.ToString());
         }
 
         public string GetCurrentError(TvNumber tv)
@@ -40,7 +40,7 @@ namespace LorvolinApp
 
         public bool IsLastErrorTvCommError(TvNumber tv)
         {
-            if (_tvIndexToCurrentErrorMap[tv].Contains(ErrorCodes.CommunicationProblem.ToString()))
+            if (_tvIndexToCurrentErrorMap[tv].Contains(ErrorCodes.TvComm.ToString()))
             {
                 return true;
             }
@@ -55,9 +55,9 @@ namespace LorvolinApp
 
         public bool IsIpConfigError(TvNumber tv)
         {
-            // HandshakeFailed is treated as an IP configuration error; SetError uses it to keep
+            // TvIpConfig is treated as an IP configuration error; SetError uses it to keep
             // that error from being replaced.
-            if (_tvIndexToCurrentErrorMap[tv].Contains(ErrorCodes.HandshakeFailed.ToString()))
+            if (_tvIndexToCurrentErrorMap[tv].Contains(ErrorCodes.TvIpConfig.ToString()))
             {
                 return true;
             }

@@ -51,6 +51,36 @@ namespace LorvolinApp
             Logger.Info("Initializing done.");
         }
 
+        public void Run()
+        {
+            Logger.Info("Starting LorvolinApp.");
+            _valueToKnxWriter = new ValueToKnxWriter(_appConn.WriteValue);
+            _hbbTvWebserver = new HbbTvWebserverConfiguration();
+            _tvObjectsSelector = new TvObjectsSelector();
+            ErrorPublisher.WriteErrorEventHandler += OnErrorEventRaised;
+
+            foreach (var tv in TvNumber.All())
+            {
+                _deviceSettingProvider.LoadConfiguration(tv);
+                if (!_deviceSettingProvider.IsTvConfigured(tv))
+                {
+                    Logger.Info(string.Format("{0} is not configured", tv));
+                    continue;
+                }
+
+                var connector = new TvConnector(_deviceSettingProvider.GetConfiguredEndpoint(tv), _tvStorage[tv.Index].GetPersistedMacAddress(), false, tv);
+                connector.OnMacChanged += OnNewMacDetected;
+                _tvObjectsSelector.AddTvInitializer(new TvDevice(_valueToKnxWriter, connector, _hbbTvWebserver));
+                connector.StartConnectCyclically();
+            }
+
+            lock (this)
+            {
+                _onValueReceivedHandler = OnValueReceived_Running;
+            }
+            Logger.Info("LorvolinApp running.");
+        }
+
         public void Exit()
         {
             Logger.Info("Lorvolin App initiate exit!");
@@ -78,7 +108,7 @@ namespace LorvolinApp
             {
                 var errorCode = errorArg.ErrorCode;
                 var tv = new TvNumber(errorArg.TvNumber);
-                if (errorCode == ErrorCodes.None)
+                if (errorCode == ErrorCodes.Non)
                 {
                     NoErrorState(tv);
                 }
@@ -252,12 +282,12 @@ namespace LorvolinApp
                     value,
                     tvDevice == null ? "null" : "not null",
                     ex1.Message));
-                // A communication error already reported is not overwritten by ExecutionError.
+                // A communication error already reported is not overwritten by ExecuteCmd.
                 if (_errorInformationProvider.IsCommunicationError(tvNumber))
                 {
                     return;
                 }
-                SetError(ErrorCodes.ExecutionError, tvNumber);
+                SetError(ErrorCodes.ExecuteCmd, tvNumber);
             }
             finally
             {
@@ -280,8 +310,8 @@ namespace LorvolinApp
             }
             else
             {
-                // An unknown OSD slot is reported with UrlNumberNotFound.
-                SetError(ErrorCodes.UrlNumberNotFound, tvDevice.TvNumber);
+                // An unknown OSD slot is reported with TxtOutOfRng.
+                SetError(ErrorCodes.TxtOutOfRng, tvDevice.TvNumber);
             }
         }
 
@@ -294,7 +324,7 @@ namespace LorvolinApp
             }
             else
             {
-                SetError(ErrorCodes.UrlNumberNotConfigured, tvDevice.TvNumber);
+                SetError(ErrorCodes.LnkOutOfRng, tvDevice.TvNumber);
             }
         }
 
@@ -336,27 +366,27 @@ namespace LorvolinApp
        
         private void SetError(ErrorCodes errorCode, TvNumber tvIndex)
         {
-            // The error text is "code:name", for example "3:ExecutionError" for an enum value of
-            // 3.
+            // The error text is "code:name", for example "15:ExecuteCmd" for an enum value of
+            // 15.
             var dptErrorString = string.Format("{0}:{1}", (byte)errorCode, errorCode);
 
             if (_errorInformationProvider.IsIpConfigError(tvIndex))
             {
                 // dptErrorString always has the "code:name" form, so it never equals the bare
-                // "None" text. While an IP configuration error is current, every new error is
+                // "Non" text. While an IP configuration error is current, every new error is
                 // therefore ignored, and only NoErrorState clears it.
-                if (dptErrorString != ErrorCodes.None.ToString())
+                if (dptErrorString != ErrorCodes.Non.ToString())
                 {
                     return;
                 }
             }
 
-            var lastErrorIsCommErr = string.Format("{0}:{1}", Convert.ToInt16(ErrorCodes.NotOn), ErrorCodes.NotOn.ToString());
+            var lastErrorIsCommErr = string.Format("{0}:{1}", Convert.ToInt16(ErrorCodes.TvComm), ErrorCodes.TvComm.ToString());
 
             if (_errorInformationProvider.IsLastErrorTvCommError(tvIndex))
             {
-                // While a communication error is current, only NotOn can replace it.
-                if ((dptErrorString != ErrorCodes.None.ToString()) && (dptErrorString != lastErrorIsCommErr))
+                // While a communication error is current, only TvComm can replace it.
+                if ((dptErrorString != ErrorCodes.Non.ToString()) && (dptErrorString != lastErrorIsCommErr))
                 {
                     return;
                 }
@@ -383,7 +413,7 @@ namespace LorvolinApp
 
         private void NoErrorState(TvNumber tvIndex)
         {
-            _errorInformationProvider.SetCurrentError(ErrorCodes.None.ToString(), tvIndex);
+            _errorInformationProvider.SetCurrentError(ErrorCodes.Non.ToString(), tvIndex);
             // Only the error flag is cleared; the last-error object keeps its old text on the bus.
             _valueToKnxWriter.WriteValueToKnx(CoMapper.GetCoIdForTv(AppCos.ErrorExistence, tvIndex), false);
         }

@@ -51,9 +51,9 @@ namespace LorvolinApp
                         if (receivedState is TvResponse)
                         {
                             _valueToKnxWriter.WriteValueToKnx(currentCo, receivedState.GetResult());
-                            // Every good response raises None, which clears the TV's error, and
+                            // Every good response raises Non, which clears the TV's error, and
                             // re-arms both one-shot log flags.
-                            ErrorPublisher.Raise(this, ErrorCodes.None, (uint)_tvNumber);
+                            ErrorPublisher.Raise(this, ErrorCodes.Non, (uint)_tvNumber);
                             _errorWrittenToKnx = false;
                             _sendRequestErrorLogged = false;
                         }
@@ -81,12 +81,12 @@ namespace LorvolinApp
                     }
                     catch (Exception ex)
                     {
-                        // Only the first failure in a row raises ConnectionError; later ones are
+                        // Only the first failure in a row raises GetState; later ones are
                         // only logged until a good response resets the flag.
                         if (!_errorWrittenToKnx)
                         {
                             Logger.Error(string.Format("Error getting the state, coId{0}, {1}, ex:{2}", currentCo, _tvNumber, ex.Message));
-                            ErrorPublisher.Raise(this, ErrorCodes.ConnectionError, (uint)_tvNumber);
+                            ErrorPublisher.Raise(this, ErrorCodes.GetState, (uint)_tvNumber);
                             _errorWrittenToKnx = true;
                         }
                         else
@@ -99,9 +99,9 @@ namespace LorvolinApp
             catch (Exception ex)
             {
                 // Any error outside the per-object handling stops the whole poll and always raises
-                // ConnectionError.
+                // GetState.
                 Logger.Error(string.Format("Reading states quits! ex:{0}", ex.Message));
-                ErrorPublisher.Raise(this, ErrorCodes.ConnectionError, (uint)_tvNumber);
+                ErrorPublisher.Raise(this, ErrorCodes.GetState, (uint)_tvNumber);
             }
         }
     }

@@ -40,11 +40,11 @@ namespace LorvolinApp
             {
                 switch (source)
                 {
-                    case SourceInfoProvider.KnxSources.Dvb_C:
-                    case SourceInfoProvider.KnxSources.Dvb_T:
-                    case SourceInfoProvider.KnxSources.Dvb_C2:
-                    case SourceInfoProvider.KnxSources.Dvb_T2:
-                    case SourceInfoProvider.KnxSources.Dvb_S2:
+                    case SourceInfoProvider.KnxSources.DVBT:
+                    case SourceInfoProvider.KnxSources.DVBS:
+                    case SourceInfoProvider.KnxSources.Freesat:
+                    case SourceInfoProvider.KnxSources.DVBC:
+                    case SourceInfoProvider.KnxSources.SAT_IP:
                         return true;
                     default:
                         return false;
@@ -53,10 +53,10 @@ namespace LorvolinApp
         }
 
         /// <summary>
-        /// Starts at SatelliteOrAnalogTv until a polled source turns out to be digital, so
+        /// Starts at TvMode until a polled source turns out to be digital, so
         /// SendHbbTvSource can switch to that source even before any digital source was seen.
         /// </summary>
-        private DigitalTvSource _lastDigitalTvSource = new DigitalTvSource{Source = SourceInfoProvider.KnxSources.SatelliteOrAnalogTv};
+        private DigitalTvSource _lastDigitalTvSource = new DigitalTvSource{Source = SourceInfoProvider.KnxSources.TvMode};
 
         public TvDevice(ValueToKnxWriter valueToKnxWriter, TvConnector connector, HbbTvWebserverConfiguration hbbTvWebserver)
         {
@@ -68,17 +68,17 @@ namespace LorvolinApp
 
             var muteControl = new MuteControl(_connector, _lorvolinTvHttpClient);
             var dimmingcontrol = new VolumeDimmingControl(
-                volumeControl: new VolumeAbsoluteControl(_connector, _lorvolinTvHttpClient),
+                volumeAbsoluteControl: new VolumeAbsoluteControl(_connector, _lorvolinTvHttpClient),
                 muteControl: muteControl,
-                tvNumber: (uint)TvNumber);
+                tvIndex: (uint)TvNumber);
             _wolSender = new WakeOnLanSender();
             TvControl = new TvControl(
-                client: _lorvolinTvHttpClient,
+                httpClient: _lorvolinTvHttpClient,
                 switchOnOffControl: new SwitchOnOffControl(_connector, _lorvolinTvHttpClient, _wolSender),
                 programZapControl: new ProgramZapControl(_connector, _lorvolinTvHttpClient),
                 sourceControl: new SourceControl(_connector, _lorvolinTvHttpClient),
                 volumeDimmingControl: dimmingcontrol,
-                hbbtvControl: new HbbTvControl(_connector, _hbbTvWebserver, _lorvolinTvHttpClient)
+                htHbbtvControl: new HbbTvControl(_connector, _hbbTvWebserver, _lorvolinTvHttpClient)
                 );
 
             var volumeCo = CoMapper.GetCoIdForTv(AppCos.VolumeState, TvNumber);

@@ -246,14 +246,14 @@ namespace SyraTix
                 this.ConnectionStateChange(this, new ConnectionStateChangeEvent(this.IsConnected));
                 if (!this.IsConnected)
                 {
-                    ErrorPublisher.Raise(this, ErrorCodes.Device_Offline, (uint)this.TvNumber);
+                    ErrorPublisher.Raise(this, ErrorCodes.TvComm, (uint)this.TvNumber);
                 }
             }
             catch (Exception e)
             {
                 // Offline is raised on any exception, including one thrown by a handler after a
                 // successful ping.
-                ErrorPublisher.Raise(this, ErrorCodes.Device_Offline, (uint)this.TvNumber);
+                ErrorPublisher.Raise(this, ErrorCodes.TvComm, (uint)this.TvNumber);
                 // List was disposed --> synchronisation issue with core.Stop
                 Logger.Error(
                     $@"{TvNumber} IP:{this.TvIp} MAC:{this.CurrentMac} Connection failed! ex:{e.Message}");

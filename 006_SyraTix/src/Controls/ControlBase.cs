@@ -30,7 +30,7 @@ namespace SyraTix.Controls
                 var requestBody = ContentStringProvider.GetControlBodyContentString(command);
                 HttpErrorStates httpError;
                 var response = _httpClient.SendRequest(requestBody, "\"urn:lorvolin-com:service:p00ProAVControlService:1#X_SendCtrlCmd\"", ip, out httpError);
-                if (httpError != HttpErrorStates.Ok)
+                if (httpError != HttpErrorStates.Success)
                 {
                     return false;
                 }

@@ -57,11 +57,11 @@ namespace SyraTix.Controls
 
                 // The web server is configured before the launch request so the app finds its
                 // content when it loads.
-                this._hbbTvWebserver.Configure(url, Link, kimIp, this._tvconnector.TvNumber.Index);
+                this._hbbTvWebserver.Configure(url, Url, kimIp, this._tvconnector.TvNumber.Index);
                 Logger.Info("HbbTv Webserver started");
 
                 var result = this.StartHbbtvApp(this._tvconnector.TvIp, kimIp);
-                if (result != HttpErrorStates.SUCCESSFULL)
+                if (result != HttpErrorStates.Success)
                 {
                     Logger.ErrorFormat("Could not show link text: {0}, response: {1} ", url, result);
                 }
@@ -141,7 +141,7 @@ namespace SyraTix.Controls
                 this._hbbTvWebserver.Configure(text, Osd, kimIp, this._tvconnector.TvNumber.Index);
 
                 var result = this.StartHbbtvApp(this._tvconnector.TvIp, kimIp);
-                if (result != HttpErrorStates.SUCCESSFULL)
+                if (result != HttpErrorStates.Success)
                 {
                     Logger.ErrorFormat("Could not display OSD text: {0}, response: {1} ", text, result);
                 }
@@ -188,7 +188,7 @@ namespace SyraTix.Controls
 
             HttpErrorStates error;
             this._httpClient.SendRequest(content, tvIpAddress, out error);
-            if (error == HttpErrorStates.CONNECT_FAILED)
+            if (error == HttpErrorStates.ConnectFailed)
             {
                 Logger.Warn($"Connect to tv {tvIpAddress} failed, unable to start hbbTvApp");
             }

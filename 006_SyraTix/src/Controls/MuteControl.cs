@@ -38,7 +38,7 @@ namespace SyraTix.Controls
                 var tvIp = _tvConnector.TvIp;
                 HttpErrorStates httpError;
                 var response = _httpClient.SendRequest(requestBody, soapAction, tvIp, out httpError);
-                if (httpError != HttpErrorStates.Ok)
+                if (httpError != HttpErrorStates.Success)
                 {
                     CanGetState = false;
                     return new CommunicationProblem(null);

@@ -62,7 +62,7 @@ namespace SyraTix.Controls
                 var tvIp = _tvConnector.TvIp;
                 HttpErrorStates httpError;
                 var response = _httpClient.SendRequest(requestBody, soapAction, tvIp, out httpError);
-                if (httpError != HttpErrorStates.Ok)
+                if (httpError != HttpErrorStates.Success)
                 {
                     CanGetState = false;
                     return new CommunicationProblem(DefaultValue);
@@ -128,7 +128,7 @@ namespace SyraTix.Controls
                 // Only a thrown exception is reported as a failure; a false result from
                 // SendCtrlCmd is ignored and the method still returns true.
                 ErrorInformationHandler.ErrorPublisher.Raise(this,
-                    ErrorInformationHandler.ErrorCodes.TvCommunicationFailure,
+                    ErrorInformationHandler.ErrorCodes.TvComm,
                     (uint)_tvConnector.TvNumber);
                 return false;
             }

@@ -32,7 +32,7 @@ namespace SyraTix.Controls
                 var tvIp = _tvConnector.TvIp;
                 HttpErrorStates httpError;
                 var response = _httpClient.SendRequest(requestBody, soapAction, tvIp, out httpError);
-                if (httpError != HttpErrorStates.Ok)
+                if (httpError != HttpErrorStates.Success)
                 {
                     CanGetState = false;
                     return new CommunicationProblem(DefaultValue);
@@ -89,7 +89,7 @@ namespace SyraTix.Controls
             if (!Enum.IsDefined(typeof(SourceInfoProvider.KnxSources), sourceNumber) || sourceNumber == 255)
             {
                 ErrorInformationHandler.ErrorPublisher.Raise(this,
-                    ErrorInformationHandler.ErrorCodes.TvInvalidSource,
+                    ErrorInformationHandler.ErrorCodes.SrcOutOfRng,
                     (uint)_tvConnector.TvNumber);
                 return false;
             }
@@ -102,7 +102,7 @@ namespace SyraTix.Controls
             {
                 Logger.Error(e.Message);
                 ErrorInformationHandler.ErrorPublisher.Raise(this,
-                    ErrorInformationHandler.ErrorCodes.TvInvalidSource,
+                    ErrorInformationHandler.ErrorCodes.SrcOutOfRng,
                     (uint)_tvConnector.TvNumber);
             }
             // Returns true even when sending failed; the failure is reported only through the

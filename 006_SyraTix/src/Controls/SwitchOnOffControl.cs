@@ -36,7 +36,7 @@ namespace SyraTix.Controls
                 if (_tvConnector.CurrentMac.Equals(PhysicalAddress.None))
                 {
                     ErrorInformationHandler.ErrorPublisher.Raise(this,
-                        ErrorInformationHandler.ErrorCodes.TvMacUnknown,
+                        ErrorInformationHandler.ErrorCodes.NoMAC,
                         (uint) _tvConnector.TvNumber);
                     return false;
                 }
@@ -89,7 +89,7 @@ namespace SyraTix.Controls
                 var tvIp = _tvConnector.TvIp;
                 HttpErrorStates httpError;
                 var response = _httpClient.SendRequest(requestBody, soapAction, tvIp, out httpError);
-                if (httpError != HttpErrorStates.Ok)
+                if (httpError != HttpErrorStates.Success)
                 {
                     CanGetState = false;
                     return new CommunicationProblem(null);

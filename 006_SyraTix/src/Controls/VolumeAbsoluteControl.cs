@@ -76,7 +76,7 @@ namespace SyraTix.Controls
                     out errorState);
 
                 // Transport errors return false without logging.
-                if (errorState != HttpErrorStates.NoError)
+                if (errorState != HttpErrorStates.Success)
                 {
                     return false;
                 }
@@ -124,7 +124,7 @@ namespace SyraTix.Controls
 
                 // Any transport failure clears CanGetState, which TvControl uses to decide whether
                 // the TV is on.
-                if (errorState != HttpErrorStates.NoError)
+                if (errorState != HttpErrorStates.Success)
                 {
                     CanGetState = false;
                     return new CommunicationProblem(null);

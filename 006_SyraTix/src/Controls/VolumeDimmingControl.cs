@@ -193,7 +193,7 @@ namespace SyraTix.Controls
                 // Errors here are reported through the error publisher with the TV index and never
                 // thrown, because this runs as a dimmer callback.
                 ErrorInformationHandler.ErrorPublisher.Raise(this,
-                    ErrorInformationHandler.ErrorCodes.TvCommunicationFailure, _tvIndex);
+                    ErrorInformationHandler.ErrorCodes.TvComm, _tvIndex);
             }
         }
 
@@ -212,6 +212,14 @@ namespace SyraTix.Controls
 
         #region IState-Members
         public bool CanGetState { get; set; }
+
+        /// <summary>
+        /// The dimmer's current volume; the TV itself is read by UpdateDeviceStatus.
+        /// </summary>
+        public ITvResponse GetState()
+        {
+            return new TvResponse(GetVolume());
+        }
         #endregion
 
         #region msg handler methods
