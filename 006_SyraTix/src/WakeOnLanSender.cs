@@ -9,7 +9,8 @@ namespace SyraTix
     using Timer = System.Timers.Timer;
 
     /// <summary>
-    /// Broadcasts a Wake-on-LAN packet to UDP port 9 three times, 100 ms apart.
+    /// Sends a Wake-on-LAN packet to UDP port 9 three times, 100 ms apart: as a broadcast, unless the
+    /// WAKE_ON_LAN_ADDRESS setting names another address.
     /// </summary>
     public class WakeOnLanSender
     {
@@ -18,6 +19,15 @@ namespace SyraTix
         private static readonly TimeSpan SendInterval = TimeSpan.FromMilliseconds(100);
 
         private static readonly byte MaxRepeats = 3;
+
+        private static IPAddress Destination
+        {
+            get
+            {
+                IPAddress address;
+                return IPAddress.TryParse(Environment.GetEnvironmentVariable("WAKE_ON_LAN_ADDRESS"), out address) ? address : IPAddress.Broadcast;
+            }
+        }
 
         private readonly Timer _timer;
         private bool _stopped;
@@ -62,11 +72,11 @@ namespace SyraTix
                 {
                     try
                     {
-                        client.Connect(IPAddress.Broadcast, 9);
+                        client.Connect(Destination, 9);
                     }
                     catch (Exception)
                     {
-                        Logger.Error($"Failed to connect to {IPAddress.Broadcast}:{9}");
+                        Logger.Error($"Failed to connect to {Destination}:{9}");
                         // A return here skips the send but not the finally block, so failed
                         // attempts still count toward the three repeats.
                         return;
@@ -82,7 +92,7 @@ namespace SyraTix
                     }
                     catch (Exception)
                     {
-                        Logger.Error($"Failed to send wol-package to {IPAddress.Broadcast}:{9}");
+                        Logger.Error($"Failed to send wol-package to {Destination}:{9}");
                         return;
                     }
                 }
