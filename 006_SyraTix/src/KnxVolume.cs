@@ -16,7 +16,7 @@ namespace SyraTix
         /// </summary>
         public KnxVolume(TvVolume tvVolume)
         {
-            var knxValue = tvVolume.Value * 2.55;
+            var knxValue = tvVolume.Value * 255 / 100D;
             Value = (byte)(knxValue + 0.5);
         }
 
