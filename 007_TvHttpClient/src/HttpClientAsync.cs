@@ -169,10 +169,9 @@ namespace TvHttpClient
                     // across two reads is garbled.
                     state.responseBuilder.Append(Encoding.UTF8.GetString(state.readBuffer, 0, j));
 
-                    // A zero-byte read, meaning the peer closed the connection, still goes through
-                    // NeedMoreData; if the header is incomplete, another read is started on the
-                    // closed stream.
-                    if (state.NeedMoreData())
+                    // A zero-byte read means the peer closed the connection, so what has arrived
+                    // is handed on as it is.
+                    if (j > 0 && state.NeedMoreData())
                     {
                         state.stream.BeginRead(state.readBuffer, 0, state.readBuffer.Length, OnReadCb, state);
                         if (isDebugEnabled) Logger.Debug(string.Format("[{0}_{1}] BeginRead called (more data available)", instanceNumber, state.requestNo));
