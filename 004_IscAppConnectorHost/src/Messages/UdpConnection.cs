@@ -14,7 +14,7 @@ namespace IscAppConnectorHost.Messages
     /// <summary>
     /// One JSON object per datagram to the connector's address and port, received on an ephemeral
     /// port. Requests and status messages are handled off the receive thread, because their
-    /// handlers call SendAndReceive themselves.
+    /// handlers call SendAndReceive themselves, one after another in the order they arrived.
     /// </summary>
     public class UdpConnection : IConnection
     {
@@ -27,6 +27,7 @@ namespace IscAppConnectorHost.Messages
         private readonly IPEndPoint _connector;
         private readonly CancellationTokenSource _stop = new CancellationTokenSource();
         private readonly ConcurrentDictionary<string, TaskCompletionSource<Response>> _pending = new ConcurrentDictionary<string, TaskCompletionSource<Response>>();
+        private Task _handling = Task.CompletedTask;
 
         public UdpConnection(IPAddress connectorAddress, int connectorPort)
         {
@@ -121,9 +122,9 @@ namespace IscAppConnectorHost.Messages
             }
         }
 
-        private static void Handle(Action handler)
+        private void Handle(Action handler)
         {
-            ThreadPool.QueueUserWorkItem(state =>
+            _handling = _handling.ContinueWith(previous =>
             {
                 try
                 {
@@ -133,7 +134,7 @@ namespace IscAppConnectorHost.Messages
                 {
                     Log.ErrorFormat("Message handler failed: {0}", e);
                 }
-            });
+            }, TaskScheduler.Default);
         }
 
         public void Stop()
