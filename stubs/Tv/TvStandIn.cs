@@ -128,13 +128,13 @@ namespace Tv
         {
             var received = new StringBuilder();
             var buffer = new byte[4096];
-            stream.ReadTimeout = 300;
             while (true)
             {
                 var text = received.ToString();
                 var headerEnd = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
                 if (headerEnd >= 0)
                 {
+                    stream.ReadTimeout = 300;
                     var length = text.Split("\r\n").Where(line => line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
                         .Select(line => int.Parse(line.Substring(15).Trim())).FirstOrDefault();
                     if (Encoding.UTF8.GetByteCount(text.Substring(headerEnd + 4)) >= length)
