@@ -293,7 +293,8 @@ namespace LorvolinTests
             _bus.SendValue("31 World");
 
             Assert.True(TestSupport.Eventually(() => _tv.LaunchedPage != null));
-            Assert.Contains("<p>HelloWorld</p>", Page("OsdTextcopy.htm"));
+            // Each text waits on a timer of its own, so either may come first.
+            Assert.Matches("<p>(HelloWorld|WorldHello)</p>", Page("OsdTextcopy.htm"));
         }
 
         [Fact]
