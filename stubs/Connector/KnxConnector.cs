@@ -103,7 +103,7 @@ namespace Connector
             switch (type)
             {
                 case "Boolean":
-                    return text == "1" || bool.Parse(text == "0" ? "false" : text);
+                    return text == "1" || (text != "0" && bool.Parse(text));
                 case "Byte":
                 case "Word":
                 case "DWord":
