@@ -74,11 +74,9 @@ namespace LorvolinTests
     {
         private readonly KnxConnector _bus;
         private readonly TvStandIn _tv;
-        private readonly ProgramFixture _program;
 
         public AppTests(ProgramFixture program)
         {
-            _program = program;
             _bus = program.Connector;
             _tv = program.Tv;
             // Every test starts from a TV that is on at 20 %, unmuted, on DVB-T program 1, without
