@@ -27,7 +27,7 @@ namespace HbbtvWebsiteProvider
         CreateNoWindow = true,
       };
 
-      var proc = new Process() { StartInfo = procStartInfo };
+      using var proc = new Process() { StartInfo = procStartInfo };
       proc.Start();
       proc.WaitForExit();
 
@@ -98,7 +98,7 @@ namespace HbbtvWebsiteProvider
         {
           // The Replace escapes double quotes so the command can sit inside the quoted -c
           // argument; the wildcard is expanded by the shell.
-          string rwxRights = $"chmod -R 757 /opt/userdata/app_www/*".Replace("\"", "\\\"");
+          string rwxRights = $"chmod -R 755 /opt/userdata/app_www/*".Replace("\"", "\\\"");
           string argument = $"-c \"{rwxRights}\"";
           // Needs SHELL to be set; when it is missing the start fails and the error is only
           // logged.
@@ -130,20 +130,22 @@ namespace HbbtvWebsiteProvider
       try
       {
         string fileContentCopy = "";
-        // The OSD path fills the text template into OsdTextcopy.htm and copies OsdPage.htm to the
-        // slot file unchanged; the URL path fills the template straight into the slot file.
+        // The OSD path fills the text template into the slot's OsdTextcopy<slot>.htm and copies
+        // OsdPage.htm to the slot file pointing at it; the URL path fills the template straight
+        // into the slot file.
         if (filename == "OsdPage.htm")
         {
           fileContentCopy = ReadFile($"OsdText.htm");
           // Every occurrence of "default" is replaced, and the payload is HTML-encoded first.
           var fileContent = fileContentCopy.Replace("default", WebUtility.HtmlEncode($"{content}"));
-          CheckIfFileExist($"/opt/userdata/app_www/OsdTextcopy.htm");
-          WriteIntoFile(_fileLocationPath, $"OsdTextcopy.htm", fileContent);
+          var textCopy = $"OsdTextcopy{tvindex}.htm";
+          CheckIfFileExist(_fileLocationPath + textCopy);
+          WriteIntoFile(_fileLocationPath, textCopy, fileContent);
           fileContentCopy = "";
           var URLorOSD = $"OSD_URL_{tvindex}.html";
           fileContentCopy = ReadFile(filename);
           CheckIfFileExist(_fileLocationPath + URLorOSD);
-          WriteIntoFile(_fileLocationPath, URLorOSD, fileContentCopy);
+          WriteIntoFile(_fileLocationPath, URLorOSD, fileContentCopy.Replace("OsdTextcopy.htm", textCopy));
         }
         else
         {
@@ -156,9 +158,9 @@ namespace HbbtvWebsiteProvider
       }
       catch (Exception ex)
       {
-        // Failures are logged and swallowed, so Configure returns normally even when no page was
-        // written.
-        Logger.Info($"Writing/Reading File {filename} failed. ex: {ex.Message}");
+        // Failures are logged and rethrown, so the caller launches no page that was not written.
+        Logger.Error($"Writing/Reading File {filename} failed. ex: {ex.Message}");
+        throw;
       }
     }
 

@@ -63,10 +63,15 @@ namespace HbbtvWebsiteProvider
       var context = _listener.EndGetContext(result);
       var request = context.Request;
       var response = context.Response;
-      var uri = request.Url.AbsoluteUri;
-      // Lookup uses the full request URI, so only a request whose URI equals a registered prefix
-      // exactly is found; any other throws KeyNotFoundException.
-      var website = _prefixToWebsiteMap[uri];
+      var uri = request.Url.GetLeftPart(UriPartial.Path);
+      // Lookup uses the request URI without its query, so a request for a registered prefix is
+      // found with or without one; any other URI is answered 404.
+      string website;
+      if (!_prefixToWebsiteMap.TryGetValue(uri, out website))
+      {
+        response.StatusCode = (int)HttpStatusCode.NotFound;
+        website = String.Empty;
+      }
       var buffer = Encoding.UTF8.GetBytes(website);
 
       response.ContentLength64 = buffer.Length;

@@ -74,11 +74,13 @@ namespace LorvolinTests
     {
         private readonly KnxConnector _bus;
         private readonly TvStandIn _tv;
+        private readonly TvStandIn _namedTv;
 
         public AppTests(ProgramFixture program)
         {
             _bus = program.Connector;
             _tv = program.Tv;
+            _namedTv = program.NamedTv;
             // Every test starts from a TV that is on at 20 %, unmuted, on DVB-T program 1, without
             // an error on the bus.
             lock (_tv)
@@ -266,6 +268,7 @@ namespace LorvolinTests
             Assert.True(TestSupport.Eventually(() => _tv.LaunchedPage == "http://127.0.0.1/OSD_URL_0.html"));
             Assert.Equal("TVD", _tv.Source);
             Assert.Contains("<iframe src=\"http://127.0.0.1/cam.jpg\">", Page("OSD_URL_0.html"));
+            Assert.False(File.GetUnixFileMode("/opt/userdata/app_www/OSD_URL_0.html").HasFlag(UnixFileMode.OtherWrite));
 
             _bus.SendValue("32 10");
             _bus.AssertLatest(2, "23:LnkOutOfRng");
@@ -277,8 +280,15 @@ namespace LorvolinTests
             _bus.SendValue("30 0");
 
             Assert.True(TestSupport.Eventually(() => _tv.LaunchedPage == "http://127.0.0.1/OSD_URL_0.html"));
-            Assert.Contains("<p>Good evening</p>", Page("OsdTextcopy.htm"));
-            Assert.Equal(Page("OsdPage.htm"), Page("OSD_URL_0.html"));
+            Assert.Contains("<p>Good evening</p>", Page("OsdTextcopy0.htm"));
+            Assert.Equal(Page("OsdPage.htm").Replace("OsdTextcopy.htm", "OsdTextcopy0.htm"), Page("OSD_URL_0.html"));
+
+            // Another TV's text has a page of its own and leaves this one's in place.
+            _namedTv.LaunchedPage = null;
+            _bus.SendValue("131 Hello");
+            Assert.True(TestSupport.Eventually(() => _namedTv.LaunchedPage == "http://127.0.0.1/OSD_URL_1.html"));
+            Assert.Contains("<p>Hello</p>", Page("OsdTextcopy1.htm"));
+            Assert.Contains("<p>Good evening</p>", Page("OsdTextcopy0.htm"));
 
             _bus.SendValue("30 10");
             _bus.AssertLatest(2, "14:TxtOutOfRng");
@@ -292,7 +302,7 @@ namespace LorvolinTests
 
             Assert.True(TestSupport.Eventually(() => _tv.LaunchedPage != null));
             // Each text waits on a timer of its own, so either may come first.
-            Assert.Matches("<p>(HelloWorld|WorldHello)</p>", Page("OsdTextcopy.htm"));
+            Assert.Matches("<p>(HelloWorld|WorldHello)</p>", Page("OsdTextcopy0.htm"));
         }
 
         [Fact]
