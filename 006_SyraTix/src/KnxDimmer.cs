@@ -220,24 +220,23 @@ namespace SyraTix
             ReportState(true, true);
         }
 
-        private volatile bool _isDimInTimerActive = false;
+        private int _isDimInTimerActive = 0;
         private void TimerElapsed(Object state)
         {
             // Skips a tick while the previous step is still running, so overlapping callbacks
-            // cannot apply two steps.
-            if (_isDimInTimerActive)
+            // cannot apply two steps; the check and the set are one atomic exchange.
+            if (Interlocked.Exchange(ref _isDimInTimerActive, 1) == 1)
             {
                 return;
             }
 
-            _isDimInTimerActive = true;
             try
             {
                 PerformDimStep();
             }
             finally
             {
-                _isDimInTimerActive = false;
+                Interlocked.Exchange(ref _isDimInTimerActive, 0);
             }
         }
 
@@ -257,14 +256,14 @@ namespace SyraTix
             else
             {
                 newDimVal = (byte)(PhysicalDimmingValue + Math.Min(DimmingStep, _targetDimValue - _physicalDimValue));
+            }
 
-                // A level below the minimum is only reachable when the target is 0 or below the
-                // minimum; it jumps to 0 or to the minimum.
-                if (newDimVal < _minValue)
-                {
-                    // a little weird again because the overflow cut off
-                    newDimVal = (_targetDimValue == 0) ? (byte)0 : _minValue;
-                }
+            // A level below the minimum is only reachable when the target is 0 or below the
+            // minimum; in either direction it jumps to 0 or to the minimum.
+            if (newDimVal < _minValue)
+            {
+                // a little weird again because the overflow cut off
+                newDimVal = (_targetDimValue == 0) ? (byte)0 : _minValue;
             }
 
             if (isDebugEnabled)

@@ -120,7 +120,7 @@ namespace SyraTix
                         }
                         finally
                         {
-                            this.RestartPoller();
+                            this.RestartPoller(cancelToken);
                         }
                     }
                     catch (Exception e)
@@ -146,13 +146,13 @@ namespace SyraTix
             }
         }
 
-        private void RestartPoller()
+        private void RestartPoller(CancellationToken cancelToken)
         {
             lock (this._startStopMutex)
             {
                 // The null check covers a run that finishes after Stop has disposed and cleared
-                // the timer.
-                if (this._stopped || this._timer == null)
+                // the timer, and the token one that finishes after a restart built a new timer.
+                if (this._stopped || this._timer == null || cancelToken.IsCancellationRequested)
                 {
                     Logger.Info(
                         string.Format(

@@ -136,7 +136,7 @@ namespace SyraTix
                             this.TvIp = ip;
                             try
                             {
-                                var pingSender = new Ping();
+                                using var pingSender = new Ping();
 
                                 Logger.Debug($"Before Ping to {ip}");
                                 // A 500 ms timeout keeps each tick well inside the five second
@@ -251,9 +251,12 @@ namespace SyraTix
             }
             catch (Exception e)
             {
-                // Offline is raised on any exception, including one thrown by a handler after a
-                // successful ping.
-                ErrorPublisher.Raise(this, ErrorCodes.TvComm, (uint)this.TvNumber);
+                // Offline is raised on an exception only while the TV is not connected, so a
+                // handler that throws after a successful ping raises no error.
+                if (!this.IsConnected)
+                {
+                    ErrorPublisher.Raise(this, ErrorCodes.TvComm, (uint)this.TvNumber);
+                }
                 // List was disposed --> synchronisation issue with core.Stop
                 Logger.Error(
                     $@"{TvNumber} IP:{this.TvIp} MAC:{this.CurrentMac} Connection failed! ex:{e.Message}");

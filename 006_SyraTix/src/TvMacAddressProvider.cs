@@ -38,11 +38,11 @@ namespace SyraTix
                 string pattern;
 
                 // On Unix the command runs through the shell named in SHELL and greps
-                // /proc/net/arp; on other platforms arp -a is run.
+                // /proc/net/arp for the address as a whole word; on other platforms arp -a is run.
                 if (Environment.OSVersion.Platform == PlatformID.Unix)
                 {
                     // OSX und Linux
-                    var linuxArp = $"cat /proc/net/arp | grep {tvIp.ToString()}".Replace("\"", "\\\"");
+                    var linuxArp = $"cat /proc/net/arp | grep -wF {tvIp.ToString()}".Replace("\"", "\\\"");
                     var arpArg = $"-c \"{linuxArp}\"";
                     result = Bash(Environment.GetEnvironmentVariable("SHELL"), arpArg);
 
@@ -94,7 +94,7 @@ namespace SyraTix
         /// </returns>
         private static string Bash(string fileName, string arguments)
         {
-            var arpProcess = new Process
+            using var arpProcess = new Process
                 {
                     StartInfo = new ProcessStartInfo
                         {

@@ -96,6 +96,12 @@ namespace Tv
             {
                 var stream = client.GetStream();
                 var request = ReadRequest(stream);
+                if (request == null)
+                {
+                    var timeout = Encoding.UTF8.GetBytes(Reply("408 Request Timeout", ""));
+                    stream.Write(timeout, 0, timeout.Length);
+                    return;
+                }
                 var firstLine = request.Substring(0, Math.Max(0, request.IndexOf("\r\n", StringComparison.Ordinal)));
                 var bodyStart = request.IndexOf("\r\n\r\n", StringComparison.Ordinal);
                 var body = bodyStart < 0 ? "" : request.Substring(bodyStart + 4);
@@ -121,8 +127,8 @@ namespace Tv
         }
 
         /// <summary>
-        /// The header, then the body up to its Content-Length or until the client sends nothing
-        /// more for a moment.
+        /// The header, then the body up to its Content-Length; null when the client sends nothing
+        /// more for a moment before the body is complete.
         /// </summary>
         private static string ReadRequest(NetworkStream stream)
         {
@@ -149,7 +155,7 @@ namespace Tv
                 }
                 catch (Exception) when (headerEnd >= 0)
                 {
-                    return text;
+                    return null;
                 }
                 if (n == 0)
                 {

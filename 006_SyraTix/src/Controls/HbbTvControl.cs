@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Timers;
 using HbbtvWebsiteProvider;
 using log4net;
@@ -181,10 +182,11 @@ namespace SyraTix.Controls
 
         private HttpErrorStates StartHbbtvApp(IPAddress tvIpAddress, IPAddress kimDeviceIpAddress)
         {
-            // The DIAL launch request goes to port 55000 on the TV and carries a fixed
-            // Content-Length header.
+            // The DIAL launch request goes to port 55000 on the TV; its Content-Length counts the
+            // UTF-8 bytes of the body that follows the header.
+            var body = this.ContentStringProvider.GetLuanchCmd(kimDeviceIpAddress.ToString(), this._tvconnector.TvNumber.Index) + "\r\n";
             var content =
-                $"POST /nrc/dial/HbbTV HTTP/1.1\r\nHOST: {tvIpAddress}:55000\r\nContent-Length: 1349\r\n\r\n{this.ContentStringProvider.GetLuanchCmd(kimDeviceIpAddress.ToString(), this._tvconnector.TvNumber.Index)}\r\n";
+                $"POST /nrc/dial/HbbTV HTTP/1.1\r\nHOST: {tvIpAddress}:55000\r\nContent-Length: {Encoding.UTF8.GetByteCount(body)}\r\n\r\n{body}";
 
             HttpErrorStates error;
             this._httpClient.SendRequest(content, tvIpAddress, out error);

@@ -117,7 +117,10 @@ namespace SyraTix.Controls
                 var chars = value.ToString().ToCharArray();
                 for (uint i = 0; i < chars.Length; i++)
                 {
-                    SendCtrlCmd("PAC_ICH:" + chars[i], _tvConnector.TvIp);
+                    if (!SendCtrlCmd("PAC_ICH:" + chars[i], _tvConnector.TvIp))
+                    {
+                        return false;
+                    }
                     Thread.Sleep(200);
                 }
                 Logger.Info(String.Format("Zap to program byte value {0} is successful", value));
@@ -125,8 +128,8 @@ namespace SyraTix.Controls
             }
             catch (Exception)
             {
-                // Only a thrown exception is reported as a failure; a false result from
-                // SendCtrlCmd is ignored and the method still returns true.
+                // Only a thrown exception raises TvComm; a digit the TV rejects ends the zap with
+                // false before the next digit is sent.
                 ErrorInformationHandler.ErrorPublisher.Raise(this,
                     ErrorInformationHandler.ErrorCodes.TvComm,
                     (uint)_tvConnector.TvNumber);
