@@ -16,23 +16,20 @@ namespace TvHttpClient
         private static readonly ILog Logger = LogManager.GetLogger("HttpCommunication");
         private static readonly bool isDebugEnabled = Logger.IsDebugEnabled;
         /// <summary>
-        /// Shared by all instances but incremented under a per-instance lock, so two constructors
-        /// on different threads are not serialized against each other.
+        /// Shared by all instances and incremented atomically, so two constructors on different
+        /// threads get different numbers.
         /// </summary>
         private static uint InstanceCounter = 0;
         private readonly uint instanceNumber;
         /// <summary>
-        /// Per-instance request number; it is incremented without a lock, so concurrent SendRequest
-        /// calls on one instance can hand out the same number.
+        /// Per-instance request number; it is incremented atomically, so concurrent SendRequest
+        /// calls on one instance get different numbers.
         /// </summary>
         private uint counter;
 
         public HttpClientAsync()
         {
-            lock (this)
-            {
-                instanceNumber = ++InstanceCounter;
-            }
+            instanceNumber = Interlocked.Increment(ref InstanceCounter);
         }
 
         /// <summary>
@@ -51,7 +48,7 @@ namespace TvHttpClient
             {
                 client = new TcpClient(),
                 sendBuffer = Encoding.UTF8.GetBytes(raw),
-                requestNo = ++counter,
+                requestNo = Interlocked.Increment(ref counter),
                 requestCallback = requestCallback,
                 cancelToken = cancellationToken,
             };
@@ -165,9 +162,10 @@ namespace TvHttpClient
                 try
                 {
                     int j = state.stream.EndRead(ar);
-                    // Each chunk is decoded by itself, so a multi-byte UTF-8 character split
-                    // across two reads is garbled.
-                    state.responseBuilder.Append(Encoding.UTF8.GetString(state.readBuffer, 0, j));
+                    // One decoder serves all reads, so a multi-byte UTF-8 character split across
+                    // two reads is kept until its last byte arrives.
+                    var chars = new char[Encoding.UTF8.GetMaxCharCount(j)];
+                    state.responseBuilder.Append(chars, 0, state.decoder.GetChars(state.readBuffer, 0, j, chars, 0));
 
                     // A zero-byte read means the peer closed the connection, so what has arrived
                     // is handed on as it is.
@@ -199,6 +197,7 @@ namespace TvHttpClient
             public byte[] sendBuffer;
             public byte[] readBuffer;
             public StringBuilder responseBuilder;
+            public Decoder decoder = Encoding.UTF8.GetDecoder();
             public AsyncCallback requestCallback;
             public CancellationToken cancelToken;
 
@@ -278,8 +277,7 @@ namespace TvHttpClient
             }
 
             /// <summary>
-            /// Compares characters, not bytes, against Content-Length, so a body with multi-byte
-            /// UTF-8 characters counts as shorter than it is and waits for more data.
+            /// Compares the body's UTF-8 bytes against Content-Length.
             /// </summary>
             private bool IsAllContentReceived(string response, uint contentLength)
             {
@@ -287,7 +285,7 @@ namespace TvHttpClient
                 int i = response.IndexOf(headerSep, StringComparison.Ordinal);
                 if (i < 0) return false;
 
-                var bodyReceivedLength = response.Substring(i + headerSep.Length).Length;
+                var bodyReceivedLength = Encoding.UTF8.GetByteCount(response.Substring(i + headerSep.Length));
                 return bodyReceivedLength >= contentLength;
             }
         }

@@ -99,9 +99,8 @@ namespace TvHttpClient
                     var responseData = string.Empty;
                     int totalRead = 0;
                     int numBytesRead;
-                    // Reads until the socket buffer is momentarily empty, not until the response
-                    // is complete. A full buffer requests zero bytes, and the Read that returns 0
-                    // is then taken as a disconnect.
+                    // Reads until the socket buffer is momentarily empty or the receive buffer is
+                    // full, not until the response is complete; the body is read on below.
                     do
                     {
                         numBytesRead = stream.Read(data, totalRead, data.Length - totalRead);
@@ -112,7 +111,7 @@ namespace TvHttpClient
                         }
                         totalRead += numBytesRead;
                         responseData = Encoding.UTF8.GetString(data, 0, totalRead);
-                    } while (stream.DataAvailable);
+                    } while (stream.DataAvailable && totalRead < data.Length);
 
                     if (responseData.Contains("Bad Request"))
                     {
@@ -124,9 +123,7 @@ namespace TvHttpClient
                         // Searches only the upper-case header name. If it is missing, LastIndexOf
                         // gives -1, and the index lands at 14, not a real position.
                         var indexOfSubstring = responseData.LastIndexOf(strIndicator) + strIndicator.Length;
-                        // Convert.ToInt16 limits the body to 32767 bytes; a larger value throws
-                        // OverflowException.
-                        var intSize = Convert.ToInt16(responseData.Substring(indexOfSubstring,
+                        var intSize = Convert.ToInt32(responseData.Substring(indexOfSubstring,
                             responseData.IndexOf("\r\n", indexOfSubstring) - indexOfSubstring).Trim());
                         if (intSize < 0)
                         {

@@ -139,9 +139,9 @@ namespace TvHttpClient
                             if (asyncResult.IsSuccess)
                             {
                                 if (isDebugEnabled) Logger.Debug(string.Format("Received: {0}", asyncResult.Response));
-                                // Only the text after the first blank line is kept as the body, so
-                                // a body that itself contains CRLFCRLF is cut short.
-                                var s = asyncResult.Response.Split(new string[] { "\r\n\r\n" }, StringSplitOptions.None);
+                                // The text is split at the first blank line only, so a body that
+                                // itself contains CRLFCRLF is kept whole.
+                                var s = asyncResult.Response.Split(new string[] { "\r\n\r\n" }, 2, StringSplitOptions.None);
                                 var header = s.Length >= 1 ? s[0] : string.Empty;
                                 var body = s.Length >= 2 ? s[1] : string.Empty;
                                 var sc = HttpResponse.ParseHttpStatusCode(header);
