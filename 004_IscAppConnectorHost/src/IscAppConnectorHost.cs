@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -87,10 +88,10 @@ namespace IscAppConnectorHost
         }
 
         /// <summary>
-        /// Holds the DPT for each CO, filled on first use by writes and by received values. Nothing
-        /// here removes entries, so a CO's DPT is queried only once per instance.
+        /// Holds the DPT for each CO, filled on first use by writes and by received values, which
+        /// come from different threads. Nothing here removes entries.
         /// </summary>
-        protected readonly Dictionary<uint, DataPointType> _coDptMap = new Dictionary<uint, DataPointType>();
+        protected readonly ConcurrentDictionary<uint, DataPointType> _coDptMap = new ConcurrentDictionary<uint, DataPointType>();
         private readonly SdCardInformationProvider _sdCardInformationProvider = new SdCardInformationProvider();
         private readonly SerialInterfaceInfoProvider _serialInterfaceInfoProvider = new SerialInterfaceInfoProvider();
         /// <summary>
@@ -204,7 +205,7 @@ namespace IscAppConnectorHost
             if (!_coDptMap.TryGetValue(coId, out coDpt))
             {
                 coDpt = GetCoDpt(coId);
-                _coDptMap.Add(coId, coDpt);
+                _coDptMap[coId] = coDpt;
             }
 
             var sourceType = GetTypeForDpt(coDpt);
@@ -720,7 +721,7 @@ namespace IscAppConnectorHost
             if (!_coDptMap.TryGetValue(coId, out coDpt))
             {
                 coDpt = GetCoDpt(coId);
-                _coDptMap.Add(coId, coDpt);
+                _coDptMap[coId] = coDpt;
             }
 
             object value;
@@ -989,6 +990,7 @@ namespace IscAppConnectorHost
         {
             _connection.Dispose();
             _helloTimer.Dispose();
+            _pingTimer?.Dispose();
         }
     }
 

@@ -54,11 +54,11 @@ namespace LorvolinApp
                 }
             }
 
-            // The cache is updated before the delegate runs, so if the delegate throws, the same
-            // value is not retried on the next call.
-            _coId2ValueMap[coId] = newValue;
+            // The cache is updated only after the delegate has run, so if the delegate throws, the
+            // same value is retried on the next call.
             Logger.Info(string.Format("Write {0}/{1}-{2} - {3}", coId, CoMapper.GetTvNumber(coId), CoMapper.GetAppCo(coId), newValue));
             _writeValueToKnxFct.Invoke(coId, newValue);
+            _coId2ValueMap[coId] = newValue;
         }
     }
 }
