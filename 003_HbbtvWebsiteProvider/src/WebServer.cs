@@ -22,11 +22,11 @@ namespace HbbtvWebsiteProvider
         throw new NotSupportedException("Needs Windows XP SP2, Server 2003 or later.");
       }
 
-      // Started with no prefixes; prefixes added later through SetConextData take effect on the
+      // Started with no prefixes; prefixes added later through SetContextData take effect on the
       // running listener.
       _listener.Start();
     }
-    internal void SetConextData(string prefix, string website)
+    internal void SetContextData(string prefix, string website)
     {
         if (String.IsNullOrEmpty(prefix))
         {

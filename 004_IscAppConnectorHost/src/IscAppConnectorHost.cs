@@ -1012,7 +1012,7 @@ namespace IscAppConnectorHost
         }
 
         public static DptControl ParseControl(byte rawValue)
-        {     // contamination: -,-,-,-,-,-,cn,st 
+        {     // layout: -,-,-,-,-,-,cn,st 
             // For example, 0x03 gives cn and st both true.
             var cn = (rawValue & 0x02) == 0x02;
             var st = (rawValue & 0x01) == 0x01;
@@ -1021,16 +1021,16 @@ namespace IscAppConnectorHost
         }
 
         public static DptControlDimmingBlinds ParseControlDimmingBlinds(byte rawValue)
-        {  // contamination: -,-,-,-stepcode,step
-            // For example, 0x0B gives contamination true and step code 3.
-            var contamination = (rawValue & 0x08) == 0x08;
+        {  // layout: -,-,-,-stepcode,step
+            // For example, 0x0B gives increase true and step code 3.
+            var increase = (rawValue & 0x08) == 0x08;
             var stepCode = (byte)(rawValue & 0x07);
 
-            return new DptControlDimmingBlinds(contamination, stepCode);
+            return new DptControlDimmingBlinds(increase, stepCode);
         }
 
         public static DptSceneInfo ParseSceneInfo(byte rawValue)
-        {      // contamination:  activated, Not Used (tba), Not Used (tba), scenenumer, scenenumer, scenenumer, scenenumer, scenenumer 
+        {      // layout:  activated, Not Used (tba), Not Used (tba), scenenumer, scenenumer, scenenumer, scenenumer, scenenumer 
             // Bit 6 is the flag and bit 7 is ignored. For example, 0x45 gives true, scene 5.
             var sceneNr = (byte)(rawValue & 0x3F);
 
@@ -1040,7 +1040,7 @@ namespace IscAppConnectorHost
 
         public static DptSceneControl ParseSceneControl(byte rawValue)
         {
-            // contamination: activate/sleep, Not Used (tba), Not Used (tba), scenenumer, scenenumer, scenenumer, scenenumer, scenenumer 
+            // layout: activate/sleep, Not Used (tba), Not Used (tba), scenenumer, scenenumer, scenenumer, scenenumer, scenenumer 
             var sceneNr = (byte)(rawValue & 0x3F);
 
             // Bit 7 is the flag and bit 6 is ignored. For example, 0x81 gives true, scene 1.

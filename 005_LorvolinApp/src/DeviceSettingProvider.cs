@@ -19,10 +19,10 @@ namespace LorvolinApp
         private readonly DeviceConfigurationReader _deviceConfigurationReader;
         private readonly Dictionary<TvNumber, IPAddress> _tvNumberToIpMap;
         private readonly Dictionary<TvNumber, string> _tvNumberToHostNameMap;
-        private int? tvConfigNumberParma;
+        private int? tvConfigNumberParam;
 
         private readonly string[] _osdTextParameter;
-        private readonly string[] _linkParmeter;
+        private readonly string[] _linkParameter;
 
         public DeviceSettingProvider(IIscAppConnector appConn)
         {
@@ -32,18 +32,18 @@ namespace LorvolinApp
             _tvNumberToHostNameMap = new Dictionary<TvNumber, string>();
 
             _osdTextParameter = new string[10];
-            _linkParmeter = new string[10];
+            _linkParameter = new string[10];
         }
 
         public void LoadConfiguration(TvNumber tv)
         {
             // The number parameter is fetched once and reused for every TV.
-            if (!tvConfigNumberParma.HasValue)
+            if (!tvConfigNumberParam.HasValue)
             {
-                tvConfigNumberParma = _appConn.GetNumberParameter(1);
+                tvConfigNumberParam = _appConn.GetNumberParameter(1);
             }
 
-            long? tmparm = tvConfigNumberParma;
+            long? tmparm = tvConfigNumberParam;
             // One bit per TV, starting at the top bit: TV index 0 tests 0x80000000 and index 3
             // tests 0x10000000. A clear bit means the TV uses an IP address; a set bit means it
             // uses a host name.
@@ -94,11 +94,11 @@ namespace LorvolinApp
             if (number >= 10) return null;
 
             // An empty result is not cached, so it is fetched again on every call.
-            if (string.IsNullOrEmpty(_linkParmeter[number]))
+            if (string.IsNullOrEmpty(_linkParameter[number]))
             {
-                _linkParmeter[number] = _appConn.GetTextParameter(11u + number);
+                _linkParameter[number] = _appConn.GetTextParameter(11u + number);
             }
-            return _linkParmeter[number];
+            return _linkParameter[number];
         }
 
         public string GetOsdText(byte number)

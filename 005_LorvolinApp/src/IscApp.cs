@@ -70,7 +70,7 @@ namespace LorvolinApp
 
                 var connector = new TvConnector(_deviceSettingProvider.GetConfiguredEndpoint(tv), _tvStorage[tv.Index].GetPersistedMacAddress(), false, tv);
                 connector.OnMacChanged += OnNewMacDetected;
-                _tvObjectsSelector.AddTvInitializer(new TvDevice(_valueToKnxWriter, connector, _hbbTvWebserver));
+                _tvObjectsSelector.AddTvDevice(new TvDevice(_valueToKnxWriter, connector, _hbbTvWebserver));
                 connector.StartConnectCyclically();
             }
 

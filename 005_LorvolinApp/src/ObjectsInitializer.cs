@@ -8,7 +8,7 @@ using SyraTix.Controls;
 namespace LorvolinApp
 {
     /// <summary>
-    /// Stores the TV number; the other fields are never read in the code shown.
+    /// Stores the TV number; the other fields are never read.
     /// </summary>
     public class ObjectsInitializer
     {

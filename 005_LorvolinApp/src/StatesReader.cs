@@ -34,13 +34,13 @@ namespace LorvolinApp
         {
             try
             {
-                foreach (var coStateMapp in _coToStateAction)
+                foreach (var coStateMap in _coToStateAction)
                 {
                     // The key is cast as-is, without adding the TV's id offset.
-                    var currentCo = (UInt32)coStateMapp.Key;
+                    var currentCo = (UInt32)coStateMap.Key;
                     try
                     {
-                        var receivedState = coStateMapp.Value();
+                        var receivedState = coStateMap.Value();
                         // Cancellation is checked only after the state request returns, so one
                         // request can still block before the loop stops.
                         if (ct.IsCancellationRequested)

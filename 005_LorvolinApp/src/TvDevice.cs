@@ -78,7 +78,7 @@ namespace LorvolinApp
                 programZapControl: new ProgramZapControl(_connector, _lorvolinTvHttpClient),
                 sourceControl: new SourceControl(_connector, _lorvolinTvHttpClient),
                 volumeDimmingControl: dimmingcontrol,
-                htHbbtvControl: new HbbTvControl(_connector, _hbbTvWebserver, _lorvolinTvHttpClient)
+                hbbTvControl: new HbbTvControl(_connector, _hbbTvWebserver, _lorvolinTvHttpClient)
                 );
 
             var volumeCo = CoMapper.GetCoIdForTv(AppCos.VolumeState, TvNumber);

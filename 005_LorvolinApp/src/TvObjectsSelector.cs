@@ -9,26 +9,26 @@ namespace LorvolinApp
     /// </summary>
     public class TvObjectsSelector
     {
-        List<TvDevice> _tvInitializers;
+        List<TvDevice> _tvDevices;
         public TvObjectsSelector()
         {
-            _tvInitializers = new List<TvDevice>();
+            _tvDevices = new List<TvDevice>();
         }
-        public void AddTvInitializer(TvDevice tvDevice)
+        public void AddTvDevice(TvDevice tvDevice)
         {
             // Duplicates are not rejected; a second device with the same TV number can never be
             // found by the lookups.
-            _tvInitializers.Add(tvDevice);
+            _tvDevices.Add(tvDevice);
         }
 
         public TvDevice GetTvDevice(TvNumber tv)
         {
-            return _tvInitializers.Find(initializer => Equals(initializer.TvNumber, tv));
+            return _tvDevices.Find(device => Equals(device.TvNumber, tv));
         }
 
         public bool Exists(TvNumber tv)
         {
-            return _tvInitializers.Exists(device => Equals(device.TvNumber, tv));
+            return _tvDevices.Exists(device => Equals(device.TvNumber, tv));
         }
     }
 }

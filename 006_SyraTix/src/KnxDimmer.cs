@@ -247,11 +247,11 @@ namespace SyraTix
         private void PerformDimStep()
         {
             byte newDimVal;
-            byte smin = _targetDimValue;
+            byte targetDimValue = _targetDimValue;
 
-            if (smin < PhysicalDimmingValue)
+            if (targetDimValue < PhysicalDimmingValue)
             {
-                newDimVal = (byte)(PhysicalDimmingValue - (byte)Math.Min(DimmingStep, _physicalDimValue - smin));
+                newDimVal = (byte)(PhysicalDimmingValue - (byte)Math.Min(DimmingStep, _physicalDimValue - targetDimValue));
             }
             else
             {

@@ -35,17 +35,17 @@ namespace SyraTix
         private readonly Dictionary<string, KnxSources> _responseToSourceName;
         private readonly Dictionary<KnxSources, byte> _sourceNumberToSourceValueMap;
         private readonly Dictionary<string, KnxSources> _sourceNameToSourceNumberMap;
-        private List<string> _defindedModes;
+        private List<string> _definedModes;
 
         public SourceInfoProvider()
         {
             _responseToSourceName = new Dictionary<string, KnxSources>();
             _sourceNumberToSourceValueMap = new Dictionary<KnxSources, byte>();
             _sourceNameToSourceNumberMap = new Dictionary<string, KnxSources>();
-            _defindedModes = new List<string>();
+            _definedModes = new List<string>();
             InitSourceNumberToSourceValueMap();
             InitSourceNameToSourceNumberMap();
-            InitResponsetoSourceName();
+            InitResponseToSourceName();
             InitDefinedModes();
 
         }
@@ -90,12 +90,12 @@ namespace SyraTix
         public bool IsDefinedMode(string mode)
         {
             // Case-insensitive because entries are stored upper case; a null mode throws.
-            return _defindedModes.Contains(mode.ToUpper());
+            return _definedModes.Contains(mode.ToUpper());
         }
 
         private void InitDefinedModes()
         {
-            _defindedModes.Add("TV");
+            _definedModes.Add("TV");
         }
 
         private void InitSourceNameToSourceNumberMap()
@@ -118,7 +118,7 @@ namespace SyraTix
             _sourceNameToSourceNumberMap.Add("PAC_IMS:SDU", KnxSources.SD_USB);
         }
 
-        private void InitResponsetoSourceName()
+        private void InitResponseToSourceName()
         {
             _responseToSourceName.Add("QMI:TV", KnxSources.TvMode);
             _responseToSourceName.Add("QMI:TVA", KnxSources.AnalogTv);

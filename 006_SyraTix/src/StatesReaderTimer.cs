@@ -22,17 +22,17 @@ namespace SyraTix
         private object _startStopMutex;
         private bool _stopped;
 
-        private readonly TimeSpan _pollingInverval;
+        private readonly TimeSpan _pollingInterval;
         private readonly TimeSpan _initialDelay;
 
-        private CancellationTokenSource _cancelCancellationTokenSource;
+        private CancellationTokenSource _cancellationTokenSource;
 
         public StatesReaderTimer(TimeSpan pollingInterval)
             : this(pollingInterval, TimeSpan.FromMilliseconds(1D))
         {
         }
 
-        public StatesReaderTimer(TimeSpan pollingInterval, TimeSpan intialDelay)
+        public StatesReaderTimer(TimeSpan pollingInterval, TimeSpan initialDelay)
         {
             // A zero interval is rejected here; System.Timers.Timer also rejects an interval of
             // zero or less when it is assigned.
@@ -42,13 +42,13 @@ namespace SyraTix
             }
 
             // The default initial delay is one millisecond rather than zero for the same reason.
-            if (intialDelay == TimeSpan.Zero)
+            if (initialDelay == TimeSpan.Zero)
             {
-                throw new ArgumentOutOfRangeException("intialDelay", "can not be zero");
+                throw new ArgumentOutOfRangeException("initialDelay", "can not be zero");
             }
 
-            this._pollingInverval = pollingInterval;
-            this._initialDelay = intialDelay;
+            this._pollingInterval = pollingInterval;
+            this._initialDelay = initialDelay;
             this._stopped = false;
             this._startStopMutex = new object();
         }
@@ -78,10 +78,10 @@ namespace SyraTix
                     Logger.Info("ReadCyclically timer disposed!");
                 };
 
-                this._cancelCancellationTokenSource = new CancellationTokenSource();
+                this._cancellationTokenSource = new CancellationTokenSource();
                 // The token is captured per call, so a callback from an older timer sees its own
                 // cancelled token even after a restart.
-                var cancelToken = this._cancelCancellationTokenSource.Token;
+                var cancelToken = this._cancellationTokenSource.Token;
                 this._timer.Elapsed += (sender, args) =>
                 {
                     try
@@ -161,7 +161,7 @@ namespace SyraTix
                     return;
                 }
 
-                this._timer.Interval = this._pollingInverval.TotalMilliseconds;
+                this._timer.Interval = this._pollingInterval.TotalMilliseconds;
                 this._timer.Enabled = true;
             }
         }
@@ -173,7 +173,7 @@ namespace SyraTix
             {
                 // Cancelling first lets a read that is already running see the request through its
                 // token.
-                this._cancelCancellationTokenSource?.Cancel();
+                this._cancellationTokenSource?.Cancel();
                 this._stopped = true;
                 this._timer?.Stop();
                 this._timer?.Dispose();

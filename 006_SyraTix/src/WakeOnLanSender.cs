@@ -135,7 +135,7 @@ namespace SyraTix
             // half-written packet.
             lock (this._magicPackage)
             {
-                var macAsIntArray = mac.GetAddressBytes();
+                var macBytes = mac.GetAddressBytes();
                 for (var i = 0; i < 6; i++)
                 {
                     this._magicPackage[i] = 255;
@@ -144,7 +144,7 @@ namespace SyraTix
                 {
                     for (var j = 0; j < 6; j++)
                     {
-                        this._magicPackage[i * 6 + j] = macAsIntArray[j];
+                        this._magicPackage[i * 6 + j] = macBytes[j];
                     }
                 }
             }

@@ -56,7 +56,7 @@ namespace SyraTix.Controls
         /// The HbbTV launch body: an XML application information table that starts the page
         /// http://deviceIp/OSD_URL_tvIndex.html.
         /// </summary>
-        public string GetLuanchCmd(string deviceIp, uint tvIndex)
+        public string GetLaunchCmd(string deviceIp, uint tvIndex)
         {
             return "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" +
                    "<mhp:ServiceDiscovery xmlns:mhp=\"urn:dvb:mhp:2009\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">" +

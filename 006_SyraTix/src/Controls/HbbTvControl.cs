@@ -184,7 +184,7 @@ namespace SyraTix.Controls
         {
             // The DIAL launch request goes to port 55000 on the TV; its Content-Length counts the
             // UTF-8 bytes of the body that follows the header.
-            var body = this.ContentStringProvider.GetLuanchCmd(kimDeviceIpAddress.ToString(), this._tvconnector.TvNumber.Index) + "\r\n";
+            var body = this.ContentStringProvider.GetLaunchCmd(kimDeviceIpAddress.ToString(), this._tvconnector.TvNumber.Index) + "\r\n";
             var content =
                 $"POST /nrc/dial/HbbTV HTTP/1.1\r\nHOST: {tvIpAddress}:55000\r\nContent-Length: {Encoding.UTF8.GetByteCount(body)}\r\n\r\n{body}";
 

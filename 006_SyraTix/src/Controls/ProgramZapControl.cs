@@ -25,10 +25,10 @@ namespace SyraTix.Controls
         bool IsCommandSupported = true;
         #endregion
 
-        public ProgramZapControl(TvConnector tvTvConnector, ITvHttpClient httpClient)
+        public ProgramZapControl(TvConnector tvConnector, ITvHttpClient httpClient)
             : base(httpClient)
         {
-            _tvConnector = tvTvConnector;
+            _tvConnector = tvConnector;
             _httpClient = httpClient;
         }
 
@@ -41,7 +41,7 @@ namespace SyraTix.Controls
         /// <returns></returns>
         public ITvResponse GetState()
         {
-            // After the TV reports the inquiry as unsupported, polls return UnsuportedCommand
+            // After the TV reports the inquiry as unsupported, polls return UnsupportedCommand
             // without a request, and every 200th call tries again; with polling every 5 s that is
             // a retry about every 16 minutes.
             if (!IsCommandSupported) {
@@ -51,7 +51,7 @@ namespace SyraTix.Controls
                     Logger.Info(String.Format("Reallow request current programnumber after {0} skipped calls, may be the tv has changed", SkipIfUnsupported));
                     IsCommandSupported = true;
                 } else {
-                    return new UnsuportedCommand();                    
+                    return new UnsupportedCommand();                    
                 }
             }
 
@@ -83,7 +83,7 @@ namespace SyraTix.Controls
                         if (IsUnsupportedCmd(response)) {
                             Logger.Warn(String.Format("Get current programnumber is an unsupported request skip for {0} calls, may be the tv has changed", SkipIfUnsupported));
                             IsCommandSupported = false;
-                            return new UnsuportedCommand();
+                            return new UnsupportedCommand();
                         }
                     }
                     Logger.Warn("received not a valid response for programnumber");

@@ -15,9 +15,9 @@ namespace SyraTix.Controls
         private bool _errorLogged;
         private readonly SourceInfoProvider _sourceInfoProvider = new SourceInfoProvider();
 
-        public SourceControl(TvConnector tvTvConnector, ITvHttpClient httpClient) : base(httpClient)
+        public SourceControl(TvConnector tvConnector, ITvHttpClient httpClient) : base(httpClient)
         {
-            _tvConnector = tvTvConnector;
+            _tvConnector = tvConnector;
             _httpClient = httpClient;
         }
 

@@ -79,7 +79,7 @@ namespace SyraTix.Controls
                     Logger.Info(String.Format("Reallow request current on/off after {0} skipped calls, may be the tv has changed", SkipIfUnsupported));
                     IsCommandSupported = true;
                 } else {
-                    return new UnsuportedCommand();                    
+                    return new UnsupportedCommand();                    
                 }
             }
             try
@@ -110,7 +110,7 @@ namespace SyraTix.Controls
 						if (IsUnsupportedCmd(response)) {
 					        Logger.Warn(String.Format("Get current programnumber is an unsupported request skip for {0} calls, may be the tv has changed", SkipIfUnsupported));
 					        IsCommandSupported = false;
-							return new UnsuportedCommand();
+							return new UnsupportedCommand();
 						}
 				    }
                     Logger.Warn("received not a valid response for on/off-state");

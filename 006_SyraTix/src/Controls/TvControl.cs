@@ -27,7 +27,7 @@ namespace SyraTix.Controls
 
         public TvControl(ITvHttpClient httpClient, ISwitchOnOffControl switchOnOffControl,
             IProgramZapControl programZapControl, ISourceControl sourceControl,
-            IVolumeDimmingControl volumeDimmingControl, IHbbtvControl htHbbtvControl)
+            IVolumeDimmingControl volumeDimmingControl, IHbbtvControl hbbTvControl)
             : base(httpClient)
         {
             _switchControl = switchOnOffControl;
@@ -42,7 +42,7 @@ namespace SyraTix.Controls
                 _programZapControl,
                 _sourceControl
             };
-            _hbbTvControl = htHbbtvControl;
+            _hbbTvControl = hbbTvControl;
         }
 
         public bool SwitchOnOff(bool on)

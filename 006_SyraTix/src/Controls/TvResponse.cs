@@ -63,7 +63,7 @@ namespace SyraTix.Controls
         }
     }
 
-    public class UnsuportedCommand : ITvResponse
+    public class UnsupportedCommand : ITvResponse
     {
         public bool IsSuccess()
         {

@@ -46,9 +46,9 @@ namespace SyraTix.Controls
             try
             {
                 // The level is zero-padded to three digits, e.g. 7 becomes "PAC_AVL:007".
-                string conentString = $"PAC_AVL:{volume.Value:000}";
-                Logger.Info($"Calling SetVolumeAbsolute.SendCtrlCmd {conentString}");
-                SendCtrlCmd(conentString, _tvConnector.TvIp);
+                string contentString = $"PAC_AVL:{volume.Value:000}";
+                Logger.Info($"Calling SetVolumeAbsolute.SendCtrlCmd {contentString}");
+                SendCtrlCmd(contentString, _tvConnector.TvIp);
             }
             catch (Exception ex)
             {
@@ -130,9 +130,9 @@ namespace SyraTix.Controls
                     return new CommunicationProblem(null);
                 }
 
-                string errorString;
+                string resultString;
                 bool httpBadRequest;
-                CanGetState = IsValidResponse(response, out errorString, out httpBadRequest);
+                CanGetState = IsValidResponse(response, out resultString, out httpBadRequest);
                 if (!CanGetState)
                 {
                     // A bad request means the TV is switching on or off, so it is reported as off
@@ -149,23 +149,23 @@ namespace SyraTix.Controls
                 }
 
                 // examples : 047 or error string
-                string command = "";
+                string digits = "";
                 // filter number chars from response
-                foreach (char t in errorString)
+                foreach (char t in resultString)
                 {
                     if (char.IsDigit(t))
                     {
-                        command += t.ToString();
+                        digits += t.ToString();
                     }
                 }
-                // got command for volume?
+                // got digits for volume?
                 byte volumeInt = 0;
                 // byte.Parse throws for more than 255 once digits are joined; the catch below
                 // turns that into InvalidTvResponse.
-                if (command.Length > 0)
+                if (digits.Length > 0)
                 {
                     // convert to number
-                    volumeInt = byte.Parse(command);
+                    volumeInt = byte.Parse(digits);
                 }
 
                 _errorLogged = false;
