@@ -79,8 +79,8 @@ namespace IscAppConnectorHost
             var pid = (int)os.Platform;
             switch (pid)
             {
-                case 4:
-                case 6:
+                case (int)PlatformID.Unix:
+                case (int)PlatformID.MacOSX:
                 case 128:
                     return true;
                 default:

@@ -31,8 +31,8 @@ namespace LorvolinApp
             _tvNumberToIpMap = new Dictionary<TvNumber, IPAddress>();
             _tvNumberToHostNameMap = new Dictionary<TvNumber, string>();
 
-            _osdTextParameter = new string[10];
-            _linkParameter = new string[10];
+            _osdTextParameter = new string[(int)NumberDefinitions.OsdTextsCount];
+            _linkParameter = new string[(int)NumberDefinitions.BrowserLinksCount];
         }
 
         public void LoadConfiguration(TvNumber tv)
@@ -91,23 +91,23 @@ namespace LorvolinApp
         {
             // Only slots 0 to 9 exist. URLs come from text parameters 11 to 20, OSD texts from 1
             // to 10.
-            if (number >= 10) return null;
+            if (number >= (uint)NumberDefinitions.BrowserLinksCount) return null;
 
             // An empty result is not cached, so it is fetched again on every call.
             if (string.IsNullOrEmpty(_linkParameter[number]))
             {
-                _linkParameter[number] = _appConn.GetTextParameter(11u + number);
+                _linkParameter[number] = _appConn.GetTextParameter((uint)NumberDefinitions.BrowserLinksOffset + number);
             }
             return _linkParameter[number];
         }
 
         public string GetOsdText(byte number)
         {
-            if (number >= 10) return null;
+            if (number >= (byte)NumberDefinitions.OsdTextsCount) return null;
 
             if (string.IsNullOrEmpty(_osdTextParameter[number]))
             {
-                _osdTextParameter[number] = _appConn.GetTextParameter(1u + number);
+                _osdTextParameter[number] = _appConn.GetTextParameter((uint)NumberDefinitions.OsdTextsOffset + number);
             }
             return _osdTextParameter[number];
         }

@@ -27,7 +27,7 @@ namespace LorvolinApp
         {
             // Object 2 never gets a value whose text contains "Non"; the call returns before the
             // cache is touched, so the last value sent stays cached.
-            if (coId == 2 && newValue.ToString().Contains("Non"))
+            if (coId == (uint)AppCos.LastError && newValue.ToString().Contains("Non"))
             {
                 return;
             }

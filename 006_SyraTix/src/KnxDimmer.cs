@@ -545,8 +545,8 @@ namespace SyraTix
                 {
                     Logger.Debug(string.Format("stop dim at value {0} (0x{0:X2})", PhysicalDimmingValue));
                 }
-                // -1 disables the timer without disposing it so dimming can start again.
-                _dimTimer.Change(-1, -1);
+                // Infinite disables the timer without disposing it so dimming can start again.
+                _dimTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 _isDimming = false;
                 // Reporting after clearing the flag lets the settled level go out once dimming
                 // ends.

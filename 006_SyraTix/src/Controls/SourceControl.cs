@@ -79,14 +79,14 @@ namespace SyraTix.Controls
         {
             // Source 0 means off and is rejected with an exception, not with the error code that
             // unknown sources get.
-            if (sourceNumber == 0)
+            if (sourceNumber == (byte)SourceInfoProvider.KnxSources.Off)
             {
                 //no audio-/hdmi switching
                 throw new ArgumentException("Source 0=Off not allowed");
             }
             // 255 is rejected even if KnxSources defines it, and values not defined in KnxSources
             // are reported as invalid sources.
-            if (!Enum.IsDefined(typeof(SourceInfoProvider.KnxSources), sourceNumber) || sourceNumber == 255)
+            if (!Enum.IsDefined(typeof(SourceInfoProvider.KnxSources), sourceNumber) || sourceNumber == (byte)SourceInfoProvider.KnxSources.Unknown)
             {
                 ErrorInformationHandler.ErrorPublisher.Raise(this,
                     ErrorInformationHandler.ErrorCodes.SrcOutOfRng,

@@ -178,7 +178,7 @@ namespace SyraTix.Controls
         {
             // Source 0 is reserved for switching the TV off, so it never reaches the source
             // control.
-            if (value == 0)
+            if (value == (byte)SourceInfoProvider.KnxSources.Off)
             {
                 //value 0 means switch off this tv
                 SwitchOnOff(false);
