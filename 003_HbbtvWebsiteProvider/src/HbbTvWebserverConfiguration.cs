@@ -91,7 +91,6 @@ namespace HbbtvWebsiteProvider
 
     private void ChangeFolderRightsUnix()
     {
-      PlatformID myPlatform = Environment.OSVersion.Platform;
       if (Environment.OSVersion.Platform == PlatformID.Unix)
       {
         try
@@ -141,7 +140,6 @@ namespace HbbtvWebsiteProvider
           var textCopy = $"OsdTextcopy{tvindex}.htm";
           CheckIfFileExist(_fileLocationPath + textCopy);
           WriteIntoFile(_fileLocationPath, textCopy, fileContent);
-          fileContentCopy = "";
           var URLorOSD = $"OSD_URL_{tvindex}.html";
           fileContentCopy = ReadFile(filename);
           CheckIfFileExist(_fileLocationPath + URLorOSD);

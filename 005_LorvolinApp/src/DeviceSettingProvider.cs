@@ -43,12 +43,11 @@ namespace LorvolinApp
                 tvConfigNumberParam = _appConn.GetNumberParameter(1);
             }
 
-            long? tmparm = tvConfigNumberParam;
             // One bit per TV, starting at the top bit: TV index 0 tests 0x80000000 and index 3
             // tests 0x10000000. A clear bit means the TV uses an IP address; a set bit means it
             // uses a host name.
             long curTv = 0x80000000u >> (int) tv.Index;
-            long? ipv4Mode = (tmparm & curTv);
+            long? ipv4Mode = (tvConfigNumberParam & curTv);
 
             if (ipv4Mode == 0)
             {

@@ -129,7 +129,7 @@ namespace LorvolinApp
             Logger.Info(string.Format("Detected new MacAddress ({0}) for {1}, persist mac to file", macDetectedEvent.Mac, tvConnection.TvNumber));
             tvConnection.CurrentMac = macDetectedEvent.Mac;
             // The TV number is used directly as the array index into _tvStorage.
-            _tvStorage[(uint)tvConnection.TvNumber].PersistTvMacAddress(macDetectedEvent.Mac);
+            _tvStorage[tvConnection.TvNumber].PersistTvMacAddress(macDetectedEvent.Mac);
         }
 
         public void OnValueReceived(uint coId, object value)

@@ -53,7 +53,7 @@ namespace LorvolinApp
                             _valueToKnxWriter.WriteValueToKnx(currentCo, receivedState.GetResult());
                             // Every good response raises Non, which clears the TV's error, and
                             // re-arms both one-shot log flags.
-                            ErrorPublisher.Raise(this, ErrorCodes.Non, (uint)_tvNumber);
+                            ErrorPublisher.Raise(this, ErrorCodes.Non, _tvNumber);
                             _errorWrittenToKnx = false;
                             _sendRequestErrorLogged = false;
                         }
@@ -86,7 +86,7 @@ namespace LorvolinApp
                         if (!_errorWrittenToKnx)
                         {
                             Logger.Error(string.Format("Error getting the state, coId{0}, {1}, ex:{2}", currentCo, _tvNumber, ex.Message));
-                            ErrorPublisher.Raise(this, ErrorCodes.GetState, (uint)_tvNumber);
+                            ErrorPublisher.Raise(this, ErrorCodes.GetState, _tvNumber);
                             _errorWrittenToKnx = true;
                         }
                         else
@@ -101,7 +101,7 @@ namespace LorvolinApp
                 // Any error outside the per-object handling stops the whole poll and always raises
                 // GetState.
                 Logger.Error(string.Format("Reading states quits! ex:{0}", ex.Message));
-                ErrorPublisher.Raise(this, ErrorCodes.GetState, (uint)_tvNumber);
+                ErrorPublisher.Raise(this, ErrorCodes.GetState, _tvNumber);
             }
         }
     }

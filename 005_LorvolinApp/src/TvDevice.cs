@@ -70,7 +70,7 @@ namespace LorvolinApp
             var dimmingcontrol = new VolumeDimmingControl(
                 volumeAbsoluteControl: new VolumeAbsoluteControl(_connector, _lorvolinTvHttpClient),
                 muteControl: muteControl,
-                tvIndex: (uint)TvNumber);
+                tvIndex: TvNumber);
             _wolSender = new WakeOnLanSender();
             TvControl = new TvControl(
                 httpClient: _lorvolinTvHttpClient,

@@ -51,7 +51,7 @@ namespace SyraTix
                 if (!_errorLogged)
                 {
                     Logger.ErrorFormat("Could not get IP address, ex:{0}", ex.Message);
-                    ErrorPublisher.Raise(this, ErrorInformationHandler.ErrorCodes.TvIpConfig, (uint)tvNumber);
+                    ErrorPublisher.Raise(this, ErrorInformationHandler.ErrorCodes.TvIpConfig, tvNumber);
                     _errorLogged = true;
                 }
                 return null;

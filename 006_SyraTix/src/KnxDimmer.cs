@@ -215,7 +215,7 @@ namespace SyraTix
         {
             if (initialStartValue != null)
             {
-                _physicalDimValue = (byte)(initialStartValue.Value == 0 ? initialStartValue.Value : CheckDimRange(initialStartValue.Value));
+                _physicalDimValue = initialStartValue.Value == 0 ? initialStartValue.Value : CheckDimRange(initialStartValue.Value);
             }
             ReportState(true, true);
         }

@@ -246,7 +246,7 @@ namespace SyraTix
                 this.ConnectionStateChange(this, new ConnectionStateChangeEvent(this.IsConnected));
                 if (!this.IsConnected)
                 {
-                    ErrorPublisher.Raise(this, ErrorCodes.TvComm, (uint)this.TvNumber);
+                    ErrorPublisher.Raise(this, ErrorCodes.TvComm, this.TvNumber);
                 }
             }
             catch (Exception e)
@@ -255,7 +255,7 @@ namespace SyraTix
                 // handler that throws after a successful ping raises no error.
                 if (!this.IsConnected)
                 {
-                    ErrorPublisher.Raise(this, ErrorCodes.TvComm, (uint)this.TvNumber);
+                    ErrorPublisher.Raise(this, ErrorCodes.TvComm, this.TvNumber);
                 }
                 // List was disposed --> synchronisation issue with core.Stop
                 Logger.Error(

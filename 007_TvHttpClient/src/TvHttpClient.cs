@@ -138,7 +138,7 @@ namespace TvHttpClient
                         if (responseData.IndexOf(responseEnd) + responseEnd.Length != responseData.Length)
                         {
                             var i = responseData.IndexOf(responseEnd) + responseEnd.Length;
-                            var bodyBytes = Math.Max(0, Math.Min(totalRead - i, (int)intSize));
+                            var bodyBytes = Math.Max(0, Math.Min(totalRead - i, intSize));
                             if (bodyBytes > 0)
                             {
                                 Array.Copy(data, i, newData, 0, bodyBytes);

@@ -132,7 +132,7 @@ namespace SyraTix.Controls
                 // false before the next digit is sent.
                 ErrorInformationHandler.ErrorPublisher.Raise(this,
                     ErrorInformationHandler.ErrorCodes.TvComm,
-                    (uint)_tvConnector.TvNumber);
+                    _tvConnector.TvNumber);
                 return false;
             }
         }

@@ -90,7 +90,7 @@ namespace SyraTix.Controls
             {
                 ErrorInformationHandler.ErrorPublisher.Raise(this,
                     ErrorInformationHandler.ErrorCodes.SrcOutOfRng,
-                    (uint)_tvConnector.TvNumber);
+                    _tvConnector.TvNumber);
                 return false;
             }
             try
@@ -103,7 +103,7 @@ namespace SyraTix.Controls
                 Logger.Error(e.Message);
                 ErrorInformationHandler.ErrorPublisher.Raise(this,
                     ErrorInformationHandler.ErrorCodes.SrcOutOfRng,
-                    (uint)_tvConnector.TvNumber);
+                    _tvConnector.TvNumber);
             }
             // Returns true even when sending failed; the failure is reported only through the
             // error publisher.

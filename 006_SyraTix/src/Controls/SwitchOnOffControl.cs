@@ -37,7 +37,7 @@ namespace SyraTix.Controls
                 {
                     ErrorInformationHandler.ErrorPublisher.Raise(this,
                         ErrorInformationHandler.ErrorCodes.NoMAC,
-                        (uint) _tvConnector.TvNumber);
+                        _tvConnector.TvNumber);
                     return false;
                 }
                 if (on)

@@ -111,7 +111,7 @@ namespace SyraTix.Controls
                 Logger.Warn(String.Format("Ignore command {0} b/c no dimmer available", dimmingControl));
                 return;
             }
-            var cmd = new KnxDimmer.KnxRelDimCtrl(dimmingControl.C, (KnxDimmer.KnxRelDimCtrl.StepCodeValues)(int)dimmingControl.StepCode);
+            var cmd = new KnxDimmer.KnxRelDimCtrl(dimmingControl.C, (KnxDimmer.KnxRelDimCtrl.StepCodeValues)dimmingControl.StepCode);
             try
             {
                 //Stop/Dim-Cmd kommt oft nach einem on/off-cmd (0/1)
