@@ -74,7 +74,7 @@ namespace LorvolinTests
         {
             var start = new ProcessStartInfo("dotnet")
             {
-                WorkingDirectory = TestSupport.OutputOf("004_IscAppConnectorHost"),
+                WorkingDirectory = TestSupport.OutputOf("IscAppConnectorHost"),
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
@@ -101,7 +101,7 @@ namespace LorvolinTests
         public void HostHandshakesRunsTheAppAndEndsWithZeroOnExit()
         {
             var output = new StringBuilder();
-            var appDll = System.IO.Path.Combine(TestSupport.OutputOf("005_LorvolinApp"), "LorvolinApp.dll");
+            var appDll = System.IO.Path.Combine(TestSupport.OutputOf("LorvolinApp"), "LorvolinApp.dll");
             using (var host = StartHost(output, appDll, "127.0.0.1"))
             {
                 Assert.True(TestSupport.Eventually(() => Text(output).Contains("LorvolinApp running."), 20), Text(output));
